@@ -111,9 +111,8 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                 }
                 Console.WriteLine(" have been found in the abilities folder.");
 
-                // The output goes to the executable's own directory, not to customPath, so with
-                // 'y' it overwrites the file that was just checked for.
-                using (FileStream fileStream = new FileStream(path + $"/{NPC_ABILITIES_CUSTOM}", FileMode.Create))
+                // The output replaces the file that was just checked for, in customPath.
+                using (FileStream fileStream = new FileStream(customPath + $"/{NPC_ABILITIES_CUSTOM}", FileMode.Create))
                 {
                     using (StreamWriter streamWriter = new StreamWriter(fileStream))
                     {
