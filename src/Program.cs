@@ -46,13 +46,13 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                 else
                     decision = Console.ReadLine()?.ToUpper();
 
-                // An empty line typed at the prompt makes decision empty, and indexing it throws;
+                // An empty line typed at the prompt makes decision empty, which is taken as no;
                 // a closed input stream makes it null.
-                if (decision[0] == 'Y')
+                if (decision.Length > 0 && decision[0] == 'Y')
                 {
                     customPath = path;
                 }
-                else if (decision[0] == 'R')
+                else if (decision.Length > 0 && decision[0] == 'R')
                 {
                     if (args.Length > 1 && args[0][0] == '-')
                         addonName = args[1];
@@ -81,8 +81,7 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
 
                 Console.WriteLine($"Chosen path : {customPath}\n");
 
-                // Only the combined file's existence is checked; the hero folders under the
-                // abilities folder must also exist or GetDirectories throws.
+                // The combined file and, below, the abilities folder must exist.
                 if (!File.Exists($"{customPath}/{NPC_ABILITIES_CUSTOM}"))
                 {
                     error = $"Could not find '{NPC_ABILITIES_CUSTOM}'.";
@@ -91,6 +90,12 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
 
                 if (string.IsNullOrEmpty(customCustomPath))
                     customCustomPath = $"{customPath}/{PATH_TO_ABLITIES}";
+
+                if (!Directory.Exists(customCustomPath))
+                {
+                    error = $"Could not find '{PATH_TO_ABLITIES}'.";
+                    break;
+                }
 
                 Dictionary<string, string[]> heroes = new Dictionary<string, string[]>();
                 string[] directories = Directory.GetDirectories(customCustomPath);

@@ -123,6 +123,8 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager.Tests
         public void ErrorsAreReported()
         {
             Assert.Contains("No path specified.", Run(Exe, "", "n\n\n"));
+            // An empty answer at the first prompt is taken as no, and asks for the path.
+            Assert.Contains("No path specified.", Run(Exe, "", "\n\n"));
             Assert.Contains("Could not find 'npc_abilities_custom.txt'.", Run(Exe, "", $"n\n{NewFolder()}\n"));
         }
     }
