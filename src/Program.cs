@@ -14,7 +14,7 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
         private const string PATH_TO_DOTA = "steamapps/common/dota 2 beta/game";
         private const string PATH_TO_DOTA_ADDONS = "dota_addons";
         private const string PATH_TO_CUSTOM = "scripts/npc";
-        private const string PATH_TO_ABLITIES = "abilities";
+        private const string PATH_TO_ABILITIES = "abilities";
 
         private const string NPC_ABILITIES_CUSTOM = "npc_abilities_custom.txt";
         private const string ABILITIES_EXTENSION = ".txt";
@@ -35,7 +35,7 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                 string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 string customPath = null;
-                string customCustomPath = "";
+                string abilitiesPath = "";
 
                 Console.Write("Use current directory (y = yes, r = registry, n = no) ? ");
 
@@ -65,7 +65,7 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                     // null when the key or value is absent, so ToString would then throw here. The
                     // abilities folder is set now so the later default is skipped.
                     customPath = Registry.GetValue($"{Registry.CurrentUser}\\Software\\Valve\\Steam", "SteamPath", null).ToString() + $"/steamapps/common/dota 2 beta/game/dota_addons/{addonName}/scripts/npc";
-                    customCustomPath = customPath + "/abilities";
+                    abilitiesPath = customPath + "/abilities";
                 }
                 else
                 {
@@ -88,17 +88,17 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                     break;
                 }
 
-                if (string.IsNullOrEmpty(customCustomPath))
-                    customCustomPath = $"{customPath}/{PATH_TO_ABLITIES}";
+                if (string.IsNullOrEmpty(abilitiesPath))
+                    abilitiesPath = $"{customPath}/{PATH_TO_ABILITIES}";
 
-                if (!Directory.Exists(customCustomPath))
+                if (!Directory.Exists(abilitiesPath))
                 {
-                    error = $"Could not find '{PATH_TO_ABLITIES}'.";
+                    error = $"Could not find '{PATH_TO_ABILITIES}'.";
                     break;
                 }
 
                 Dictionary<string, string[]> heroes = new Dictionary<string, string[]>();
-                string[] directories = Directory.GetDirectories(customCustomPath);
+                string[] directories = Directory.GetDirectories(abilitiesPath);
                 for (int i = 0; i < directories.Length; i++)
                 {
                     string heroName = Path.GetFileName(directories[i]);
