@@ -64,8 +64,8 @@ namespace Cyrotro.Utilities.Games.Dota2.Modding.FilePackager
                     // Builds the addon's npc folder from the Steam install path; GetValue returns
                     // null when the key or value is absent, so ToString would then throw here. The
                     // abilities folder is set now so the later default is skipped.
-                    customPath = Registry.GetValue($"{Registry.CurrentUser}\\Software\\Valve\\Steam", "SteamPath", null).ToString() + $"/steamapps/common/dota 2 beta/game/dota_addons/{addonName}/scripts/npc";
-                    abilitiesPath = customPath + "/abilities";
+                    customPath = Registry.GetValue($"{Registry.CurrentUser}\\Software\\Valve\\Steam", "SteamPath", null).ToString() + $"/{PATH_TO_DOTA}/{PATH_TO_DOTA_ADDONS}/{addonName}/{PATH_TO_CUSTOM}";
+                    abilitiesPath = customPath + $"/{PATH_TO_ABILITIES}";
                 }
                 else
                 {
